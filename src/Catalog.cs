@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Linq;
 using System.Web.Script.Serialization;
 
@@ -45,6 +46,24 @@ namespace SeltaLor
             // caller's sequences do not reach this object, and a null sequence throws.
             RequiredForLocales = new ReadOnlyCollection<string>(locales.ToArray());
             Chunks = new ReadOnlyCollection<ClientChunkSpec>(chunks.ToArray());
+        }
+    }
+
+    /// <summary>
+    /// The pinned client catalog shipped inside the launcher. Only a published catalog whose bytes
+    /// match the pin and whose build is the supported client is ever returned.
+    /// </summary>
+    internal static class ClientCatalog
+    {
+        internal static ClientManifest Load()
+        {
+            if (!ClientCatalogPin.DownloadsEnabled) throw new ClientDownloadException("catalog_unpublished");
+            byte[] bytes;
+            try { bytes = Config.Resource("CALDANO.ClientCatalog.json"); }
+            catch (InvalidDataException error) { throw new ClientDownloadException("catalog_unpublished", error); }
+            ClientManifest manifest = ClientManifest.ParseAndVerify(bytes, ClientCatalogPin.ManifestSha256);
+            if (manifest.ClientBuild != Config.ClientVersion) throw new ClientDownloadException("catalog_client_build");
+            return manifest;
         }
     }
 }

@@ -14,7 +14,7 @@ namespace SeltaLor
             // The User-Agent must match the launcher's fixed prefix followed by 1 to 64 version
             // characters.
             if (string.IsNullOrEmpty(userAgent) ||
-                !Regex.IsMatch(userAgent, "\\ATWOW\\.Party\\.Launcher/[A-Za-z0-9._-]{1,64}\\z"))
+                !Regex.IsMatch(userAgent, "\\ACALDANO\\.Party\\.Launcher/[A-Za-z0-9._-]{1,64}\\z"))
             {
                 throw new ClientDownloadException("user_agent");
             }

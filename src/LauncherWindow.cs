@@ -155,7 +155,7 @@ namespace SeltaLor
                 };
                 delay.Start();
             }
-            else if (!smoke) { timer.Start(); RefreshStatus(); }
+            else if (!smoke) { timer.Start(); RefreshStatus(); if (Config.StoreStartupUpdates) BeginStoreUpdates(); }
         }
         void UpdateLabels()
         {
@@ -387,8 +387,8 @@ namespace SeltaLor
         }
         void OpenWeb(string suffix)
         {
-            try { Process.Start(new ProcessStartInfo("https://caldano.example" + suffix) { UseShellExecute = true }); }
-            catch { MessageBox.Show(this, Words.Get(state.Language, "externalError") + "https://caldano.example", "CALDANO.PARTY"); }
+            try { Process.Start(new ProcessStartInfo(Config.Website + suffix) { UseShellExecute = true }); }
+            catch { MessageBox.Show(this, Words.Get(state.Language, "externalError") + Config.Website, "CALDANO.PARTY"); }
         }
         NotifyIcon tray;
         void HideInTray()

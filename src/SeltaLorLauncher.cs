@@ -19,7 +19,7 @@ namespace SeltaLor
 static class ClientCatalogPin
 {
     internal const string ManifestSha256 = "0EF772C7D24592136FC257CABAB7A77C6C60F39E27A4B3FBEE1802E495F98622";
-    internal const string PayloadBase = "https://downloads.example/api/client/blobs/";
+    internal const string PayloadBase = "https://caldano.party/api/client/blobs/";
     internal const bool DownloadsEnabled = true;
 }
 enum ClientDownloadStage { Preparing, VerifyingExisting, Downloading, Verifying, Committing, Complete }
@@ -229,5 +229,40 @@ internal static int Install(string parent, string localeList, string primary,
             internal ImmediateProgress(Action<ClientDownloadProgress> observer) { observe = observer; }
             public void Report(ClientDownloadProgress progress) { observe(progress); }
         }
+}
+/// <summary>
+/// Starts the launcher window, or runs one command-line mode and returns its exit code: 2 for an
+/// unknown mode or a wrong argument count, 1 for an exception.
+/// </summary>
+static class SeltaLorLauncher
+{
+    [STAThread]
+    static int Main(string[] args)
+    {
+        try
+        {
+            string mode = args.Length == 0 ? "" : args[0];
+            if (mode == "") { Application.Run(new LauncherWindow()); return 0; }
+            if (mode == "--smoke" && args.Length >= 2 && args.Length <= 4)
+            {
+                Application.Run(new LauncherWindow(true, args[1],
+                    args.Length > 2 ? float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture) : 0f,
+                    args.Length > 3 ? args[3] : "en"));
+                return 0;
+            }
+            if (mode == "--check-catalog" && args.Length == 2) return ClientDownloadOperations.CheckCatalog(args[1]);
+            if (mode == "--preview-catalog" && args.Length == 3) return ClientDownloadOperations.PreviewCatalog(args[1], args[2]);
+            if (mode == "--install" && args.Length == 5) return ClientDownloadOperations.Install(args[1], args[2], args[3], args[4]);
+            if (mode == "--store-ui-tests" && args.Length == 2) return StoreUpdateUiTests.Run(args[1]);
+            if (mode == "--download-ui-tests" && args.Length == 2) return ClientDownloadUiTests.Run(args[1]);
+            Console.Error.WriteLine("usage: SeltaLorLauncher.exe [--smoke DIR [SCALE] [LANG] | --check-catalog PROOF | --preview-catalog DIR LANG | --install PARENT LOCALES PRIMARY PROOF | --store-ui-tests PROOF | --download-ui-tests DIR]");
+            return 2;
+        }
+        catch (Exception error)
+        {
+            Console.Error.WriteLine(error.Message);
+            return 1;
+        }
+    }
 }
 }
