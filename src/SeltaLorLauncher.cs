@@ -18,7 +18,7 @@ namespace SeltaLor
 {
 static class ClientCatalogPin
 {
-    internal const string ManifestSha256 = "0EF772C7D24592136FC257CABAB7A77C6C60F39E27A4B3FBEE1802E495F98622";
+    internal const string ManifestSha256 = "053BDC5F20255B5A8A46A99682F68B07DE81FD172F6AD10E31488E0FF54F81F8";
     internal const string PayloadBase = "https://caldano.party/api/client/blobs/";
     internal const bool DownloadsEnabled = true;
 }
