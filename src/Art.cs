@@ -41,7 +41,7 @@ namespace SeltaLor
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (var background = new LinearGradientBrush(new Rectangle(0, 0, 1120, 700), Color.FromArgb(5, 15, 10), Color.FromArgb(14, 44, 31), 60f))
                 graphics.FillRectangle(background, 0, 0, 1120, 700);
-            using (var glow = new SolidBrush(Color.FromArgb(26, Gold)))
+            using (var glow = new SolidBrush(Color.FromArgb(16, Gold)))
                 graphics.FillEllipse(glow, 620, 90, 560, 560);
             using (var line = new Pen(Color.FromArgb(70, Gold)))
                 graphics.DrawLine(line, 48, 90, 1072, 90);
@@ -49,7 +49,7 @@ namespace SeltaLor
             using (var small = new Font("Segoe UI", 9f))
             using (var headline = new Font("Segoe UI", 34f, FontStyle.Bold))
             using (var body = new Font("Segoe UI", 12f))
-            using (var strong = new Font("Segoe UI", 13f, FontStyle.Bold))
+            using (var strong = new Font("Segoe UI", 12f, FontStyle.Bold))
             using (var label = new Font("Segoe UI", 9f, FontStyle.Bold))
             {
                 Text(graphics, "CALDANO.PARTY", brand, Gold, 48, 30);
