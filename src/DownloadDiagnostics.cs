@@ -65,8 +65,8 @@ namespace SeltaLor
         internal static string Source(string value)
         { return value == "primary" || value == "mirror" ? value : ""; }
         internal static string Host(string source)
-        { return source == "primary" ? "origin.example"
-                : source == "mirror" ? "download.origin.example" : ""; }
+        { return source == "primary" ? "caldano.party"
+                : source == "mirror" ? "download.caldano.party" : ""; }
         /// <summary>
         /// Only a 64-digit hex string is accepted, and it is upper-cased. For example, "ab…"
         /// becomes "AB…". Anything else becomes an empty string.

@@ -81,7 +81,7 @@ namespace SeltaLor
             var lines = File.ReadAllLines(log.CurrentPath);
             Assert.Equal(lines, log.CopyText().TrimEnd('\n').Split('\n'));
             Assert.Equal(new[] { "session_started", "chunk_hash", "unknown_error", "progress" }, lines.Select(line => (string)((dynamic)new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(line))["code"]));
-            Assert.Contains("\"host\":\"download.origin.example\"", lines[1]);
+            Assert.Contains("\"host\":\"download.caldano.party\"", lines[1]);
             Assert.DoesNotContain("secret", log.CopyText());
         }
     }
