@@ -79,7 +79,6 @@ namespace SeltaLor
             catch (Exception error)
             {
                 Log(folder, step + " failed: " + error.GetType().Name + ": " + error.Message);
-                running = false;
                 Action<string> handler = Error;
                 if (handler != null) handler(step);
             }
