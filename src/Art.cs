@@ -66,7 +66,7 @@ namespace SeltaLor
                 Color stateColor = realm.State == "online" ? Color.FromArgb(120, 214, 140)
                     : realm.State == "offline" ? Color.FromArgb(226, 110, 96) : Muted;
                 using (var dot = new SolidBrush(stateColor)) graphics.FillEllipse(dot, 780, 392, 12, 12);
-                Text(graphics, Words.Get(language, realm.State == "online" || realm.State == "offline" || realm.State == "checking" ? realm.State : "unknown"), strong, stateColor, 798, 386);
+                Text(graphics, Words.Get(language, realm.State), strong, stateColor, 798, 386);
                 if (realm.Players.HasValue && realm.Capacity.HasValue)
                     Text(graphics, Words.Get(language, "players", realm.Players.Value, realm.Capacity.Value), body, Pale, 780, 420);
                 Text(graphics, Words.Get(language, "statusHint"), small, Muted, 780, 450);

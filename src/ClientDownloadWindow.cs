@@ -140,7 +140,7 @@ namespace SeltaLor {
             actions.Controls.Add(guide);
             AcceptButton = start; CancelButton = close;
         }
-        private static Button Button(string text) { return new Button { Text = text, AutoSize = true, MinimumSize = new System.Drawing.Size(0, 36), Padding = new Padding(10, 5, 10, 5), Margin = new Padding(0, 0, 8, 8), FlatStyle = FlatStyle.Flat, BackColor = System.Drawing.Color.FromArgb(22, 57, 44), ForeColor = Art.Pale, UseVisualStyleBackColor = false, Cursor = Cursors.Hand }; }
+        internal static Button Button(string text) { return new Button { Text = text, AutoSize = true, MinimumSize = new System.Drawing.Size(0, 36), Padding = new Padding(10, 5, 10, 5), Margin = new Padding(0, 0, 8, 8), FlatStyle = FlatStyle.Flat, BackColor = System.Drawing.Color.FromArgb(22, 57, 44), ForeColor = Art.Pale, UseVisualStyleBackColor = false, Cursor = Cursors.Hand }; }
         private static void Add(TableLayoutPanel panel, string text, float font, System.Drawing.Color color, int bottom) {
             panel.Controls.Add(new Label { Text = text, Font = new System.Drawing.Font("Segoe UI", font, font > 15f ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular), AutoSize = true, MaximumSize = new System.Drawing.Size(700, 0), Dock = DockStyle.Top, ForeColor = color, Margin = new Padding(0, 0, 0, bottom), UseMnemonic = false });
         }

@@ -31,7 +31,7 @@ namespace SeltaLor {
             CancelButton = close;
         }
         private Button Button(string key, Action action) {
-            var button = new Button { Text = Words.Get(language, key), AutoSize = true, MinimumSize = new Size(0, 36), Padding = new Padding(10, 5, 10, 5), Margin = new Padding(0, 0, 8, 8), FlatStyle = FlatStyle.Flat, BackColor = Color.FromArgb(22, 57, 44), ForeColor = Art.Pale, UseVisualStyleBackColor = false, Cursor = Cursors.Hand };
+            var button = ClientDownloadWindow.Button(Words.Get(language, key));
             button.Click += delegate { action(); };
             return button;
         }
