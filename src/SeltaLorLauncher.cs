@@ -213,7 +213,7 @@ internal static int Install(string parent, string localeList, string primary,
                     Code = exception is ClientDownloadException ? ((ClientDownloadException)exception).Code : "",
                     Stage = stage, Completed = completed, Total = total, NetworkBytes = network,
                     Retries = 0,
-                    Canceled = false
+                    Canceled = exception is OperationCanceledException
                 });
                 return 2;
             }
