@@ -69,8 +69,10 @@ namespace SeltaLor
                 Log(folder, "client started, process " + process.Id.ToString(CultureInfo.InvariantCulture));
                 Raise(1);
                 step = "client_wait";
-                // The client counts as ready once it waits for the player's input.
-                process.WaitForInputIdle();
+                // The client counts as ready once it waits for the player's input; one that has
+                // already ended never gets there and is followed to its exit code.
+                try { process.WaitForInputIdle(); }
+                catch (InvalidOperationException) when (process.HasExited) { }
                 if (!process.HasExited) { Raise(2); Log(folder, "client ready"); }
                 process.WaitForExit();
                 phase = process.ExitCode == 0 ? 3 : 4;
